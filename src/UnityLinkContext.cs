@@ -139,7 +139,7 @@ namespace UnityLinker
         public AssemblyDefinition Load(string name)
         {
             AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(name, ReaderParameters);
-            _unityResolver.CacheAssembly(assembly);
+            assembly = _unityResolver.CacheAssembly(assembly);
 
             // Symbols and the assembly action are set only the first time an assembly is seen.
             if (SeenFirstTime(assembly))

@@ -1,0 +1,8 @@
+using Mono.Linker.Steps;
+
+namespace UnityLinker.Steps
+{
+    public class UnitySweepStep : SweepStep
+    {
+    }
+}
