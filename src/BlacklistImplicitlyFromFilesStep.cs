@@ -2,20 +2,18 @@ using System.IO;
 using Mono.Cecil;
 using Mono.Linker.Steps;
 
-namespace UnityLinker
-{
-    /// <summary>For each assembly in the link, reads DescriptorDirectory/&lt;assembly name&gt;.xml, where there is one, as a link.xml.</summary>
-    public class BlacklistImplicitlyFromFilesStep : BaseStep
-    {
-        protected override void ProcessAssembly(AssemblyDefinition assembly)
-        {
-            var directory = ((UnityLinkContext)Context).DescriptorDirectory;
-            if (string.IsNullOrEmpty(directory))
-                return;
+namespace UnityLinker;
 
-            var file = Path.Combine(directory, assembly.Name.Name + ".xml");
-            if (File.Exists(file))
-                new Steps.UnityResolveFromXmlStep(file).Process(Context);
-        }
+public class BlacklistImplicitlyFromFilesStep : BaseStep
+{
+    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    {
+        var directory = ((UnityLinkContext)Context).DescriptorDirectory;
+        if (string.IsNullOrEmpty(directory))
+            return;
+
+        var file = Path.Combine(directory, assembly.Name.Name + ".xml");
+        if (File.Exists(file))
+            new Steps.UnityResolveFromXmlStep(file).Process(Context);
     }
 }

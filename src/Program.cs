@@ -1,7 +1,6 @@
-namespace UnityLinker
+namespace UnityLinker;
+
+public static class Program
 {
-    public static class Program
-    {
-        public static int Main(string[] args) => new UnityDriver(args).RunDriver();
-    }
+    public static int Main(string[] args) => new UnityDriver(args).RunDriver();
 }

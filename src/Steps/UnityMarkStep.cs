@@ -1,30 +1,25 @@
 using Mono.Cecil;
 using Mono.Linker.Steps;
 
-namespace UnityLinker.Steps
+namespace UnityLinker.Steps;
+
+public class UnityMarkStep : MarkStep
 {
-    /// <summary>
-    /// Records references that do not resolve in the context, where AddUnresolvedStubsStep adds
-    /// stubs for them, and names the type or method whose needs are marked for the report.
-    /// </summary>
-    public class UnityMarkStep : MarkStep
+    UnityLinkContext UnityContext => (UnityLinkContext)Context;
+
+    protected override void HandleUnresolvedType(TypeReference reference) => UnityContext.AddUnresolvedType(reference);
+
+    protected override void HandleUnresolvedMethod(MethodReference reference) => UnityContext.AddUnresolvedMethod(reference);
+
+    protected override void MarkTypeNeeds(TypeDefinition type)
     {
-        UnityLinkContext UnityContext => (UnityLinkContext)Context;
+        using (new AnnotationsDependency(Annotations, type))
+            base.MarkTypeNeeds(type);
+    }
 
-        protected override void HandleUnresolvedType(TypeReference reference) => UnityContext.AddUnresolvedType(reference);
-
-        protected override void HandleUnresolvedMethod(MethodReference reference) => UnityContext.AddUnresolvedMethod(reference);
-
-        protected override void MarkTypeNeeds(TypeDefinition type)
-        {
-            using (new AnnotationsDependency(Annotations, type))
-                base.MarkTypeNeeds(type);
-        }
-
-        protected override void MarkMethodNeeds(MethodDefinition method)
-        {
-            using (new AnnotationsDependency(Annotations, method))
-                base.MarkMethodNeeds(method);
-        }
+    protected override void MarkMethodNeeds(MethodDefinition method)
+    {
+        using (new AnnotationsDependency(Annotations, method))
+            base.MarkMethodNeeds(method);
     }
 }

@@ -2,21 +2,19 @@ using Mono.Cecil;
 using Mono.Linker.Steps;
 using Unity.IL2CPP.Common;
 
-namespace UnityLinker.Steps
+namespace UnityLinker.Steps;
+
+public class UnityOutputStep : OutputStep
 {
-    /// <summary>Writes a linked assembly's symbols in the format that was read for it.</summary>
-    public class UnityOutputStep : OutputStep
+    protected override WriterParameters GetWriterParameters(AssemblyDefinition assembly)
     {
-        protected override WriterParameters GetWriterParameters(AssemblyDefinition assembly)
+        var parameters = base.GetWriterParameters(assembly);
+        if (((UnityAnnotationStore)Annotations).GetSymbolType(assembly, out var symbolType))
         {
-            var parameters = base.GetWriterParameters(assembly);
-            if (((UnityAnnotationStore)Annotations).GetSymbolType(assembly, out var symbolType))
-            {
-                parameters.SymbolWriterProvider = symbolType == SymbolType.Mdb
-                    ? new Mono.Cecil.Mdb.MdbWriterProvider()
-                    : new Mono.Cecil.Pdb.PdbWriterProvider();
-            }
-            return parameters;
+            parameters.SymbolWriterProvider = symbolType == SymbolType.Mdb
+                ? new Mono.Cecil.Mdb.MdbWriterProvider()
+                : new Mono.Cecil.Pdb.PdbWriterProvider();
         }
+        return parameters;
     }
 }

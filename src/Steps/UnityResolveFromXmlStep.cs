@@ -1,13 +1,11 @@
 using System.Xml.XPath;
 using Mono.Linker.Steps;
 
-namespace UnityLinker.Steps
+namespace UnityLinker.Steps;
+
+public class UnityResolveFromXmlStep : ResolveFromXmlStep
 {
-    /// <summary>Roots from the link.xml file at the path.</summary>
-    public class UnityResolveFromXmlStep : ResolveFromXmlStep
+    public UnityResolveFromXmlStep(string file) : base(new XPathDocument(file))
     {
-        public UnityResolveFromXmlStep(string file) : base(new XPathDocument(file))
-        {
-        }
     }
 }

@@ -1,8 +1,7 @@
 using Mono.Linker.Steps;
 
-namespace UnityLinker.Steps
+namespace UnityLinker.Steps;
+
+public class UnitySweepStep : SweepStep
 {
-    public class UnitySweepStep : SweepStep
-    {
-    }
 }

@@ -1,62 +1,56 @@
-// Stand-in for the Mono.Linker library: the driver's helpers and the pipeline of steps.
+// Stand-in for the Mono.Linker library: driver helpers and pipeline.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 
-namespace Mono.Linker
+namespace Mono.Linker;
+
+public class Driver
 {
-    public class Driver
+    public Driver(string[] args)
     {
-        public Driver(string[] args)
-        {
-        }
-
-        /// <summary>
-        /// "Namespace.Type,path/to/assembly.dll" appends that IStep; a prefix "+StepName:" or
-        /// "-StepName:" puts it after or before the step whose type has that name.
-        /// </summary>
-        protected static void AddCustomStep(Pipeline pipeline, string arg)
-        {
-            var target = arg[0] == '+' || arg[0] == '-' ? arg.Substring(1, arg.IndexOf(':') - 1) : null;
-            var spec = (target == null ? arg : arg.Substring(arg.IndexOf(':') + 1)).Split(',', 2);
-            var step = (IStep)Activator.CreateInstance(Assembly.LoadFrom(Path.GetFullPath(spec[1].Trim())).GetType(spec[0], true));
-            var at = pipeline.GetSteps().FirstOrDefault(s => s.GetType().Name == target);
-            if (target == null)
-                pipeline.AppendStep(step);
-            else if (arg[0] == '+')
-                pipeline.AddStepAfter(at, step);
-            else
-                pipeline.AddStepBefore(at, step);
-        }
-
-        /// <summary>A comma list of none, all, cjk, mideast, other, rare and west; an unknown name throws.</summary>
-        protected static I18nAssemblies ParseI18n(string names) =>
-            names.Split(',').Aggregate(I18nAssemblies.None, (all, name) => all | Enum.Parse<I18nAssemblies>(name.Trim(), true));
     }
 
-    public interface IStep
+    protected static void AddCustomStep(Pipeline pipeline, string arg)
     {
-        void Process(LinkContext context);
+        var target = arg[0] == '+' || arg[0] == '-' ? arg.Substring(1, arg.IndexOf(':') - 1) : null;
+        var spec = (target == null ? arg : arg.Substring(arg.IndexOf(':') + 1)).Split(',', 2);
+        var step = (IStep)Activator.CreateInstance(Assembly.LoadFrom(Path.GetFullPath(spec[1].Trim())).GetType(spec[0], true));
+        var at = pipeline.GetSteps().FirstOrDefault(s => s.GetType().Name == target);
+        if (target == null)
+            pipeline.AppendStep(step);
+        else if (arg[0] == '+')
+            pipeline.AddStepAfter(at, step);
+        else
+            pipeline.AddStepBefore(at, step);
     }
 
-    public class Pipeline
-    {
-        readonly List<IStep> _steps = new List<IStep>();
+    protected static I18nAssemblies ParseI18n(string names) =>
+        names.Split(',').Aggregate(I18nAssemblies.None, (all, name) => all | Enum.Parse<I18nAssemblies>(name.Trim(), true));
+}
 
-        public void AppendStep(IStep step) => _steps.Add(step);
+public interface IStep
+{
+    void Process(LinkContext context);
+}
 
-        public void AddStepBefore(IStep target, IStep step) => _steps.Insert(_steps.IndexOf(target), step);
+public class Pipeline
+{
+    readonly List<IStep> _steps = new List<IStep>();
 
-        public void AddStepAfter(IStep target, IStep step) => _steps.Insert(_steps.IndexOf(target) + 1, step);
+    public void AppendStep(IStep step) => _steps.Add(step);
 
-        public void AddStepAfter(Type target, IStep step) => AddStepAfter(_steps.First(s => s.GetType() == target), step);
+    public void AddStepBefore(IStep target, IStep step) => _steps.Insert(_steps.IndexOf(target), step);
 
-        public void RemoveStep(Type target) => _steps.RemoveAll(s => s.GetType() == target);
+    public void AddStepAfter(IStep target, IStep step) => _steps.Insert(_steps.IndexOf(target) + 1, step);
 
-        public IStep[] GetSteps() => _steps.ToArray();
+    public void AddStepAfter(Type target, IStep step) => AddStepAfter(_steps.First(s => s.GetType() == target), step);
 
-        public void Process(LinkContext context) => _steps.ForEach(step => step.Process(context));
-    }
+    public void RemoveStep(Type target) => _steps.RemoveAll(s => s.GetType() == target);
+
+    public IStep[] GetSteps() => _steps.ToArray();
+
+    public void Process(LinkContext context) => _steps.ForEach(step => step.Process(context));
 }

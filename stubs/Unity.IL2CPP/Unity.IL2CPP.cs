@@ -1,4 +1,4 @@
-// Stand-in for the parts of the Unity.IL2CPP libraries that src/ calls: plain versions over Cecil.
+// Stand-in for the Unity.IL2CPP libraries: plain versions over Cecil.
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
@@ -33,7 +33,6 @@ namespace Unity.IL2CPP.IoCServices
 
 namespace Unity.IL2CPP
 {
-    /// <summary>Equal when both name the same type in the same assembly.</summary>
     public class TypeReferenceEqualityComparer : IEqualityComparer<TypeReference>
     {
         static string AssemblyName(IMetadataScope scope) => (scope as ModuleDefinition)?.Assembly.Name.Name ?? scope.Name;
@@ -43,7 +42,6 @@ namespace Unity.IL2CPP
         public int GetHashCode(TypeReference type) => type.FullName.GetHashCode();
     }
 
-    /// <summary>Equal when both name the same method of the same type.</summary>
     public class MethodReferenceComparer : IEqualityComparer<MethodReference>
     {
         public bool Equals(MethodReference x, MethodReference y) => x.FullName == y.FullName && new TypeReferenceEqualityComparer().Equals(x.DeclaringType, y.DeclaringType);

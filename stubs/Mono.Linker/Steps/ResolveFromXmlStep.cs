@@ -1,74 +1,67 @@
-// Stand-in for the Mono.Linker library: roots named in link.xml and API description files.
+// Stand-in for the Mono.Linker library: roots from link.xml and API files.
 using System;
 using System.Linq;
 using System.Xml.XPath;
 using Mono.Cecil;
 
-namespace Mono.Linker.Steps
+namespace Mono.Linker.Steps;
+
+public class ResolveFromXmlStep : BaseStep
 {
-    /// <summary>
-    /// linker/assembly[@fullname] holds type (fullname, preserve; method and field children by
-    /// name) and namespace (fullname) elements; with none, all of the assembly is kept. Names that
-    /// match nothing are passed over.
-    /// </summary>
-    public class ResolveFromXmlStep : BaseStep
+    protected readonly XPathDocument Document;
+
+    public ResolveFromXmlStep(XPathDocument document)
     {
-        protected readonly XPathDocument Document;
+        Document = document;
+    }
 
-        public ResolveFromXmlStep(XPathDocument document)
+    protected override void Process()
+    {
+        foreach (XPathNavigator node in Document.CreateNavigator().Select("/linker/assembly"))
         {
-            Document = document;
-        }
+            var module = Context.Resolve(node.GetAttribute("fullname", "")).MainModule;
+            bool whole = !HasElements(node) || node.GetAttribute("preserve", "") == "all";
+            foreach (var type in module.GetTypes().Where(t => whole || node.Select($"namespace[@fullname='{t.Namespace}']").Count > 0 && !t.IsNested))
+                Keep(type, TypePreserve.All);
 
-        protected override void Process()
-        {
-            foreach (XPathNavigator node in Document.CreateNavigator().Select("/linker/assembly"))
+            foreach (XPathNavigator element in node.Select("type"))
             {
-                var module = Context.Resolve(node.GetAttribute("fullname", "")).MainModule;
-                bool whole = !HasElements(node) || node.GetAttribute("preserve", "") == "all";
-                foreach (var type in module.GetTypes().Where(t => whole || node.Select($"namespace[@fullname='{t.Namespace}']").Count > 0 && !t.IsNested))
-                    Keep(type, TypePreserve.All);
-
-                foreach (XPathNavigator element in node.Select("type"))
-                {
-                    var type = module.GetType(element.GetAttribute("fullname", ""));
-                    if (type == null)
-                        continue;
-                    var preserve = element.GetAttribute("preserve", "");
-                    Keep(type, preserve != "" ? Enum.Parse<TypePreserve>(preserve, true) : HasElements(element) ? TypePreserve.Nothing : TypePreserve.All);
-                    foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields))
-                        if (element.Select($"{(member is MethodDefinition ? "method" : "field")}[@name='{member.Name}']").Count > 0)
-                            Annotations.Mark(member);
-                }
+                var type = module.GetType(element.GetAttribute("fullname", ""));
+                if (type == null)
+                    continue;
+                var preserve = element.GetAttribute("preserve", "");
+                Keep(type, preserve != "" ? Enum.Parse<TypePreserve>(preserve, true) : HasElements(element) ? TypePreserve.Nothing : TypePreserve.All);
+                foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields))
+                    if (element.Select($"{(member is MethodDefinition ? "method" : "field")}[@name='{member.Name}']").Count > 0)
+                        Annotations.Mark(member);
             }
-        }
-
-        static bool HasElements(XPathNavigator node) => node.SelectChildren(XPathNodeType.Element).Count > 0;
-
-        protected void Keep(TypeDefinition type, TypePreserve preserve)
-        {
-            Annotations.Mark(type);
-            Annotations.SetPreserve(type, preserve);
         }
     }
 
-    /// <summary>Keeps whole each class that assemblies/assembly/namespaces/namespace/classes/class names.</summary>
-    public class ResolveFromXApiStep : ResolveFromXmlStep
-    {
-        public ResolveFromXApiStep(XPathDocument document) : base(document)
-        {
-        }
+    static bool HasElements(XPathNavigator node) => node.SelectChildren(XPathNodeType.Element).Count > 0;
 
-        protected override void Process()
+    protected void Keep(TypeDefinition type, TypePreserve preserve)
+    {
+        Annotations.Mark(type);
+        Annotations.SetPreserve(type, preserve);
+    }
+}
+
+public class ResolveFromXApiStep : ResolveFromXmlStep
+{
+    public ResolveFromXApiStep(XPathDocument document) : base(document)
+    {
+    }
+
+    protected override void Process()
+    {
+        foreach (XPathNavigator assembly in Document.CreateNavigator().Select("/assemblies/assembly"))
         {
-            foreach (XPathNavigator assembly in Document.CreateNavigator().Select("/assemblies/assembly"))
-            {
-                var module = Context.Resolve(assembly.GetAttribute("name", "")).MainModule;
-                foreach (XPathNavigator ns in assembly.Select("namespaces/namespace"))
-                    foreach (XPathNavigator type in ns.Select("classes/class"))
-                        if (module.GetType(ns.GetAttribute("name", ""), type.GetAttribute("name", "")) is TypeDefinition found)
-                            Keep(found, TypePreserve.All);
-            }
+            var module = Context.Resolve(assembly.GetAttribute("name", "")).MainModule;
+            foreach (XPathNavigator ns in assembly.Select("namespaces/namespace"))
+                foreach (XPathNavigator type in ns.Select("classes/class"))
+                    if (module.GetType(ns.GetAttribute("name", ""), type.GetAttribute("name", "")) is TypeDefinition found)
+                        Keep(found, TypePreserve.All);
         }
     }
 }

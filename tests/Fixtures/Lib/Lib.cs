@@ -4,8 +4,7 @@ namespace Lib
 {
     public class Used
     {
-        public int Field = 40;
-        public int Unread;
+        public int Field = 40, Unread;
         public int Value() => Field + Helper.Two();
         public void NotCalled() { }
         public int Property { get => Field; set { } }
@@ -13,26 +12,12 @@ namespace Lib
         public static void Gone() { }
     }
 
-    static class Helper
-    {
-        public static int Two() => 2;
-    }
-
+    static class Helper { public static int Two() => 2; }
     public class Unused { }
-
-    public static class MissingType
-    {
-        public static void Run() { }
-    }
-
-    public class Native
-    {
-        public IntPtr Handle;
-        public int Other;
-    }
-
+    public static class MissingType { public static void Run() { } }
+    public class Native { public IntPtr Handle; public int Other; }
     public class A { public int F; public void M() { } }
-    public class B { public int F; public int G; public void M() { } public void N() { } }
+    public class B { public int F, G; public void M() { } public void N() { } }
     public class C { public int F; public void M() { } }
     public class D { }
 }
@@ -50,11 +35,11 @@ namespace UnityEngine
 namespace Lib.Engine
 {
     public class PreserveAttribute : Attribute { }
-
     public class Player : UnityEngine.MonoBehaviour { int _health; void Update() { } }
     public class Boss : Player { }
     [Preserve] public class Kept { }
     public class NotKept { }
+
     public class Holder
     {
         [Preserve] public int KeptField;
