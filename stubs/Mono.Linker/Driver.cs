@@ -18,10 +18,13 @@ public class Driver
         var target = arg[0] == '+' || arg[0] == '-' ? arg.Substring(1, arg.IndexOf(':') - 1) : null;
         var spec = (target == null ? arg : arg.Substring(arg.IndexOf(':') + 1)).Split(',', 2);
         var step = (IStep)Activator.CreateInstance(Assembly.LoadFrom(Path.GetFullPath(spec[1].Trim())).GetType(spec[0], true));
-        var at = pipeline.GetSteps().FirstOrDefault(s => s.GetType().Name == target);
         if (target == null)
+        {
             pipeline.AppendStep(step);
-        else if (arg[0] == '+')
+            return;
+        }
+        var at = pipeline.GetSteps().First(s => s.GetType().Name == target);
+        if (arg[0] == '+')
             pipeline.AddStepAfter(at, step);
         else
             pipeline.AddStepBefore(at, step);

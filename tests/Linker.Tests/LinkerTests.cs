@@ -18,11 +18,13 @@ public class PrintingStep : IStep
         Console.WriteLine($"step: {string.Join(" ", context.GetAssemblies().Select(a => a.Name.Name))}; written: {Directory.Exists(context.OutputDirectory)}");
 }
 
-public class LinkerTests
+public class LinkerTests : IDisposable
 {
     static readonly string Bin = AppContext.BaseDirectory, Framework = Path.GetDirectoryName(typeof(object).Assembly.Location);
     readonly string _dir = Directory.CreateTempSubdirectory().FullName;
     int _code;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     string Run(params string[] args)
     {
