@@ -1,7 +1,6 @@
 // Stand-in for the Mono.Linker library: annotations.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
@@ -47,7 +46,7 @@ public class AnnotationStore
     /// <summary>The field is kept when its type is.</summary>
     public void AddPreservedField(FieldDefinition field) => _preservedFields.Add(field);
 
-    public IEnumerable<FieldDefinition> GetPreservedFields(TypeDefinition type) => type.Fields.Where(_preservedFields.Contains);
+    public bool IsPreserved(FieldDefinition field) => _preservedFields.Contains(field);
 
     /// <summary>The reader stays with the module that reads it; the store needs no copy.</summary>
     public void AddSymbolReader(AssemblyDefinition assembly, ISymbolReader symbolReader)

@@ -112,7 +112,7 @@ public class MarkStep : BaseStep
         var preserve = Annotations.GetPreserve(type);
         foreach (var method in type.Methods.Where(m => m.IsVirtual || m.IsConstructor && m.IsStatic || preserve.HasFlag(TypePreserve.Methods)))
             Mark(method);
-        foreach (var field in type.Fields.Where(f => type.IsValueType && !f.IsStatic || preserve.HasFlag(TypePreserve.Fields)).Concat(Annotations.GetPreservedFields(type)))
+        foreach (var field in type.Fields.Where(f => type.IsValueType && !f.IsStatic || preserve.HasFlag(TypePreserve.Fields) || Annotations.IsPreserved(f)))
             Mark(field);
         foreach (var provider in type.Properties.Concat<ICustomAttributeProvider>(type.Events))
             MarkCustomAttributes(provider);
