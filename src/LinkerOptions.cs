@@ -9,7 +9,7 @@ public static class LinkerOptions
     [Description("Print the linker's name and version")] public static bool Version;
     [Description("A directory to search for assemblies (repeatable)")] public static string[] SearchDirectory;
     [Description("A directory of <assembly name>.xml link.xml files")] public static string DescriptorDirectory;
-    [Description("The output directory")] public static string Out = "output";
+    [Description("The output directory")] public static string Out;
     [Description("skip, copy, link or delete core assemblies")] public static AssemblyAction CoreAction = AssemblyAction.Skip;
     [Description("Not implemented yet")] public static string[] AdditionalAction;
     [Description("[+Step:|-Step:]Namespace.Type,file.dll: a step to add (repeatable)")] public static string[] CustomStep;

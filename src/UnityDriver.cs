@@ -194,7 +194,7 @@ namespace UnityLinker
             if (LinkerOptions.EnableReport)
             {
                 // The report always sits in the output directory as linkreport.xml.gz.
-                var linkReport = LinkerOptions.Out.ToNPath().Combine("linkreport.xml.gz");
+                var linkReport = context.OutputDirectory.ToNPath().Combine("linkreport.xml.gz");
                 linkReport.EnsureParentDirectoryExists();
                 // Removes a report left by an earlier run before a new dump is prepared.
                 linkReport.DeleteIfExists();

@@ -117,6 +117,7 @@ namespace UnityLinker
                     var symbolReader = new Mono.Cecil.Pdb.PdbReaderProvider().GetSymbolReader(assembly.MainModule, assembly.MainModule.FileName);
                     Annotations.AddSymbolReader(assembly, symbolReader, SymbolType.Pdb);
                     assembly.MainModule.ReadSymbols(symbolReader);
+                    return;
                 }
                 catch
                 {

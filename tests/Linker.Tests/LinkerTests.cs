@@ -254,8 +254,8 @@ public class LinkerTests : IDisposable
     [Fact]
     public void ReportNamesWhyItemsAreKept()
     {
-        LinkGame("--enable-report");
-        var report = new StreamReader(new GZipStream(File.OpenRead(At("out/linkreport.xml.gz")), CompressionMode.Decompress)).ReadToEnd();
+        Run("--enable-report", "--include-assembly=" + Bin + "Game.dll", "--search-directory=" + Bin, "--search-directory=" + Framework);
+        var report = new StreamReader(new GZipStream(File.OpenRead(At("output/linkreport.xml.gz")), CompressionMode.Decompress)).ReadToEnd();
         Assert.Contains("<method name=\"System.Int32 Lib.Used::Value()\" cause=\"System.Int32 Game.Program::Main()\" />", report);
         Assert.Contains("<type name=\"Lib.Helper\" cause=\"System.Int32 Lib.Used::Value()\" />", report);
         LinkGame("--out=plain");
