@@ -10,9 +10,9 @@ namespace UnityLinker
     {
         private AnnotationStore store;
 
-        public AnnotationsDependency(AnnotationStore _store, object dep)
+        public AnnotationsDependency(AnnotationStore store, object dep)
         {
-            store = _store;
+            this.store = store;
             store.Push(dep);
         }
 
