@@ -73,7 +73,7 @@ namespace UnityLinker
             Pipeline pipeline = GetStandardPipeline();
             using (UnityLinkContext context = GetDefaultContext(pipeline))
             {
-                I18nAssemblies i18n = I18nAssemblies.All;
+                I18nAssemblies i18n;
                 ArrayList custom_steps = new ArrayList();
                 ParseArguments(pipeline, context, custom_steps, out i18n);
                 // Custom steps are added before the i18n step is inserted, so the i18n step is
@@ -238,12 +238,11 @@ namespace UnityLinker
         {
             // CoreAction is always overwritten in ParseArguments. OutputDirectory stays the
             // relative "output" unless an output option is given.
-            var context = new UnityLinkContext(pipeline, _typeComparer, _methodComparer)
+            return new UnityLinkContext(pipeline, _typeComparer, _methodComparer)
             {
                 CoreAction = AssemblyAction.Skip,
                 OutputDirectory = "output"
             };
-            return context;
         }
 
         /// <summary>
